@@ -1228,11 +1228,11 @@ namespace FanTotemOfImmortality
 
             // Hide inherited donor visuals.
             Renderer[] oldRenderers = root.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer renderer in oldRenderers)
+            foreach (Renderer oldRenderer in oldRenderers)
             {
-                if (renderer != null)
+                if (oldRenderer != null)
                 {
-                    renderer.enabled = false;
+                    oldRenderer.enabled = false;
                 }
             }
 
