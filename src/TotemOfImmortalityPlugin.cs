@@ -1084,7 +1084,7 @@ namespace FanTotemOfImmortality
             // Do not strip the donor's native physics/network scripts.
             Component physGrab = GetComponentByName(root, "PhysGrabObject");
             Component itemAttributes = GetComponentByName(root, "ItemAttributes");
-            Component photonView = GetComponentByName(root, "PhotonView");
+            Component photonView = GetComponentByName(root, "Photon.Pun.PhotonView");
             Component equippable = GetComponentByName(root, "ItemEquippable");
             Rigidbody body = root.GetComponent<Rigidbody>();
             if (body == null)
@@ -2014,7 +2014,7 @@ namespace FanTotemOfImmortality
             if (photon == null)
             {
                 Component component = healthObject as Component;
-                photon = component == null ? null : GetComponentByName(component.gameObject, "PhotonView");
+                photon = component == null ? null : GetComponentByName(component.gameObject, "Photon.Pun.PhotonView");
             }
             if (photon != null)
             {

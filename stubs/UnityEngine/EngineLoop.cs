@@ -168,7 +168,6 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
 
         public static bool GetKeyDown(KeyCode key)
@@ -178,17 +177,12 @@ namespace UnityEngine
 
         internal static void Press(KeyCode key)
         {
-            Pressed.Add(key);
+            Down.Add(key);
         }
 
-        /// <summary>
-        /// Keys pressed since the last frame are down for the coming one.
-        /// </summary>
         internal static void EndFrame()
         {
             Down.Clear();
-            Down.UnionWith(Pressed);
-            Pressed.Clear();
         }
     }
 
