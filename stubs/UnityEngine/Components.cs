@@ -77,9 +77,5 @@ namespace UnityEngine
             isPlaying = clip != null;
         }
 
-        public void Stop()
-        {
-            isPlaying = false;
-        }
     }
 }

@@ -146,23 +146,18 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; } = EngineLoop.FrameSeconds;
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
         {
             deltaTime = seconds;
             time += seconds;
             unscaledTime += seconds;
-            frameCount++;
         }
     }
 
     public enum KeyCode
     {
         None = 0,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 
@@ -194,11 +189,6 @@ namespace UnityEngine
         public static void Log(object message)
         {
             Write("Info", message);
-        }
-
-        public static void LogWarning(object message)
-        {
-            Write("Warning", message);
         }
 
         public static void LogError(object message)

@@ -38,7 +38,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public void SetActive(bool value)
         {
@@ -248,12 +247,6 @@ namespace UnityEngine
             set { attachedObject.name = value; }
         }
 
-        public string tag
-        {
-            get { return attachedObject.tag; }
-            set { attachedObject.tag = value; }
-        }
-
         public T GetComponent<T>()
         {
             return attachedObject.GetComponent<T>();
@@ -307,7 +300,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>

@@ -57,8 +57,7 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum RenderTextureFormat

@@ -31,10 +31,12 @@ namespace UnityEngine
             return instanceId;
         }
 
+        /// <summary>
+        /// Unity's comparison for another engine object or null; false for anything else.
+        /// </summary>
         public override bool Equals(object other)
         {
-            Object otherObject = other as Object;
-            return otherObject == this;
+            return (other == null || other is Object) && (Object)other == this;
         }
 
         public override int GetHashCode()
