@@ -198,42 +198,37 @@ namespace UnityEngine
         /// </summary>
         private static void RemapFields(Object copy, Dictionary<Object, Object> map)
         {
-            for (Type type = copy.GetType(); type != typeof(Component) && type != null; type = type.BaseType)
+            foreach (FieldInfo field in SerializedFields(copy.GetType(), typeof(Component)))
             {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                object value = field.GetValue(copy);
+                if (value is Array array)
                 {
-                    if (field.IsNotSerialized)
+                    Array copiedArray = (Array)array.Clone();
+                    for (int i = 0; i < copiedArray.Length; i++)
                     {
-                        continue;
+                        copiedArray.SetValue(Remap(copiedArray.GetValue(i), map), i);
                     }
-                    object value = field.GetValue(copy);
-                    if (value is Object reference && map.TryGetValue(reference, out Object mapped))
+                    field.SetValue(copy, copiedArray);
+                }
+                else if (value is IList list && value.GetType().IsGenericType)
+                {
+                    IList copiedList = (IList)Activator.CreateInstance(value.GetType());
+                    foreach (object element in list)
                     {
-                        field.SetValue(copy, mapped);
+                        copiedList.Add(Remap(element, map));
                     }
-                    else if (value is Array array)
-                    {
-                        Array copiedArray = (Array)array.Clone();
-                        for (int i = 0; i < copiedArray.Length; i++)
-                        {
-                            if (copiedArray.GetValue(i) is Object element && map.TryGetValue(element, out Object mappedElement))
-                            {
-                                copiedArray.SetValue(mappedElement, i);
-                            }
-                        }
-                        field.SetValue(copy, copiedArray);
-                    }
-                    else if (value is IList list && value.GetType().IsGenericType)
-                    {
-                        IList copiedList = (IList)Activator.CreateInstance(value.GetType());
-                        foreach (object element in list)
-                        {
-                            copiedList.Add(element is Object unityElement && map.TryGetValue(unityElement, out Object mappedElement) ? mappedElement : element);
-                        }
-                        field.SetValue(copy, copiedList);
-                    }
+                    field.SetValue(copy, copiedList);
+                }
+                else
+                {
+                    field.SetValue(copy, Remap(value, map));
                 }
             }
+        }
+
+        private static object Remap(object value, Dictionary<Object, Object> map)
+        {
+            return value is Object reference && map.TryGetValue(reference, out Object mapped) ? mapped : value;
         }
 
         /// <summary>
@@ -242,18 +237,29 @@ namespace UnityEngine
         internal static Component CopyComponent(Component source, GameObject target)
         {
             Component copy = (Component)Activator.CreateInstance(source.GetType(), true);
-            for (Type type = source.GetType(); type != typeof(Object) && type != null; type = type.BaseType)
+            foreach (FieldInfo field in SerializedFields(source.GetType(), typeof(Object)))
+            {
+                field.SetValue(copy, field.GetValue(source));
+            }
+            copy.attachedObject = target;
+            return copy;
+        }
+
+        /// <summary>
+        /// The fields Instantiate copies, declared on the type and its bases below stopAt.
+        /// </summary>
+        private static IEnumerable<FieldInfo> SerializedFields(Type type, Type stopAt)
+        {
+            for (; type != stopAt && type != null; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!field.IsNotSerialized)
                     {
-                        field.SetValue(copy, field.GetValue(source));
+                        yield return field;
                     }
                 }
             }
-            copy.attachedObject = target;
-            return copy;
         }
 
         private sealed class ReferenceComparer : IEqualityComparer<Object>
