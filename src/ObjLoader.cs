@@ -192,6 +192,8 @@ namespace FanTotemOfImmortality
 
             var mesh = new Mesh();
             mesh.name = "TotemOfImmortalityMesh";
+            // Every corner is its own vertex, so a large model needs 32-bit indices.
+            if (outputVertices.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.vertices = outputVertices.ToArray();
             mesh.uv = outputUvs.ToArray();
             mesh.triangles = outputTriangles.ToArray();

@@ -794,6 +794,9 @@ namespace FanTotemOfImmortality
                 return true;
             }
 
+            GameObject holder = null;
+            UnityEngine.Object itemCloneObject = null;
+            object value = null;
             try
             {
                 Type statsType = FindGameType("StatsManager");
@@ -824,7 +827,7 @@ namespace FanTotemOfImmortality
                 // Keep the original donor prefab untouched and park the clone under an
                 // inactive holder that survives scene loads. Inherited colliders are
                 // disabled inside that runtime instance.
-                GameObject holder = new GameObject("Fan_Totem_Prefab_Holder");
+                holder = new GameObject("Fan_Totem_Prefab_Holder");
                 holder.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(holder);
 
@@ -844,7 +847,7 @@ namespace FanTotemOfImmortality
                 UnityEngine.Object template2 = template as UnityEngine.Object;
                 // Instantiate copies the template Item asset, so changes below do not affect the
                 // vanilla item in the catalog.
-                UnityEngine.Object itemCloneObject = UnityEngine.Object.Instantiate(template2);
+                itemCloneObject = UnityEngine.Object.Instantiate(template2);
                 if (itemCloneObject == null)
                 {
                     throw new InvalidOperationException("Could not clone the template Item ScriptableObject.");
@@ -874,7 +877,7 @@ namespace FanTotemOfImmortality
                 CopyMember(template, item, "itemVolume");
                 CopyMember(template, item, "colorPreset");
 
-                object value = CloneOrCreateValue(template);
+                value = CloneOrCreateValue(template);
                 if (value != null)
                 {
                     // Force a fixed $10,000 result; equal bounds leave no random range.
@@ -970,6 +973,13 @@ namespace FanTotemOfImmortality
             catch (Exception ex)
             {
                 Log.LogError("Totem registration failed: " + ex);
+                if (!IsRegistered)
+                {
+                    // A failed attempt destroys what it built, so the retries leave no copies behind.
+                    if (holder != null) UnityEngine.Object.Destroy(holder);
+                    if (itemCloneObject != null) UnityEngine.Object.Destroy(itemCloneObject);
+                    if (value is UnityEngine.Object) UnityEngine.Object.Destroy((UnityEngine.Object)value);
+                }
                 return false;
             }
         }

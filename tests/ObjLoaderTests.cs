@@ -1,6 +1,7 @@
 /*
  * Rules of the plug-in's ObjLoader: scaling, centring and resting on the ground, fan
- * triangulation, index resolution, planar UVs and the error for a file without faces.
+ * triangulation, index resolution, planar UVs, models past 16-bit indices and the error for a file
+ * without faces.
  */
 using System;
 using System.IO;
@@ -74,6 +75,22 @@ namespace FanTotemOfImmortality.Tests
             Assert.Equal(0f, uv[1].y, 4);
             Assert.Equal(1f, uv[2].x, 4);
             Assert.Equal(1f, uv[2].y, 4);
+        }
+
+        [Fact]
+        public void KeepsEveryCornerOfAModelPastSixteenBitIndices()
+        {
+            var text = new System.Text.StringBuilder("v 0 0 0\nv 1 0 0\nv 0 1 0\n");
+            for (int i = 0; i < 21846; i++)
+            {
+                text.Append("f 1 2 3\n");
+            }
+
+            ObjLoader.Result result = Load(text.ToString(), 1f);
+
+            Assert.Equal(65538, result.Mesh.vertices.Length);
+            Assert.Equal(65538, result.Mesh.triangles.Length);
+            Assert.Equal(1f, result.Size.y, 4);
         }
 
         [Fact]

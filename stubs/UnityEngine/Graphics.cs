@@ -1,9 +1,10 @@
 /*
  * Stand-in for the Unity engine's graphics types: Mesh (bounds and normals computed from its
- * arrays), textures holding pixel buffers (Texture2D, RenderTexture and ReadPixels between them),
- * ImageConversion.LoadImage decoding PNG with the StbImageSharp package, Sprite, Shader (the
- * built-in names the plug-in asks for, with the properties each declares), Material, MeshFilter
- * and the renderers. Nothing is drawn. Written for this project's plug-in; it is not Unity's code.
+ * arrays; 16-bit indices unless asked for 32-bit ones), textures holding pixel buffers (Texture2D,
+ * RenderTexture and ReadPixels between them), ImageConversion.LoadImage decoding PNG with the
+ * StbImageSharp package, Sprite, Shader (the built-in names the plug-in asks for, with the
+ * properties each declares), Material, MeshFilter and the renderers. Nothing is drawn. Written
+ * for this project's plug-in; it is not Unity's code.
  */
 using System;
 using System.Collections.Generic;
@@ -14,9 +15,51 @@ namespace UnityEngine
 {
     public sealed class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[0];
+        private Vector3[] vertexArray = new Vector3[0];
+        private int[] triangleArray = new int[0];
+
+        /// <summary>
+        /// 16-bit indices unless the caller asks for 32-bit ones, as in Unity.
+        /// </summary>
+        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
+
+        /// <summary>
+        /// More than 65535 vertices under 16-bit indices are refused with a logged error, and the
+        /// mesh keeps its old array.
+        /// </summary>
+        public Vector3[] vertices
+        {
+            get { return vertexArray; }
+            set
+            {
+                if (indexFormat == IndexFormat.UInt16 && value.Length > 65535)
+                {
+                    Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices.");
+                    return;
+                }
+                vertexArray = value;
+            }
+        }
+
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; set; } = new int[0];
+
+        /// <summary>
+        /// Indices outside the vertex array are refused with a logged error, and the mesh keeps its
+        /// old array.
+        /// </summary>
+        public int[] triangles
+        {
+            get { return triangleArray; }
+            set
+            {
+                if (Array.Exists(value, index => index < 0 || index >= vertexArray.Length))
+                {
+                    Debug.LogError("Mesh.triangles: some indices are referencing out of bounds vertices.");
+                    return;
+                }
+                triangleArray = value;
+            }
+        }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
 
@@ -325,6 +368,12 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1
+    }
+
     public enum CullMode
     {
         Off = 0,
