@@ -60,6 +60,7 @@ namespace UnityEngine
                 triangleArray = value;
             }
         }
+
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
 
