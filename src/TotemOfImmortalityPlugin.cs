@@ -359,10 +359,10 @@ namespace FanTotemOfImmortality
                 PatchPrefix(playerAvatar, "PlayerDeath", "PlayerDeathPrefix", new[] { typeof(int) });
             }
 
-            Type puns = FindGameType("PunManager");
+            Type punManager = FindGameType("PunManager");
             // The prefix of ShopPopulateItemVolumes performs the forced spawn before the game
             // fills volumes; the postfix re-clamps the price after the game's own spawning.
-            MethodInfo populate = FindMethodByParameterCount(puns, "ShopPopulateItemVolumes", 1);
+            MethodInfo populate = FindMethodByParameterCount(punManager, "ShopPopulateItemVolumes", 1);
             if (populate != null)
             {
                 Harmony.Patch(populate,
@@ -844,10 +844,9 @@ namespace FanTotemOfImmortality
                 // hierarchy, so the new grab collider would be disabled too if it already existed.
                 int grabColliderLayer = PrepareDonor(clone);
 
-                UnityEngine.Object template2 = template as UnityEngine.Object;
                 // Instantiate copies the template Item asset, so changes below do not affect the
                 // vanilla item in the catalog.
-                itemCloneObject = UnityEngine.Object.Instantiate(template2);
+                itemCloneObject = UnityEngine.Object.Instantiate(template as UnityEngine.Object);
                 if (itemCloneObject == null)
                 {
                     throw new InvalidOperationException("Could not clone the template Item ScriptableObject.");
@@ -1542,21 +1541,21 @@ namespace FanTotemOfImmortality
                 return true;
             }
 
-            GameObject leftGai = left as GameObject;
+            GameObject leftGameObject = left as GameObject;
             Component leftComponent = left as Component;
-            if (leftGai == null && leftComponent != null)
+            if (leftGameObject == null && leftComponent != null)
             {
-                leftGai = leftComponent.gameObject;
+                leftGameObject = leftComponent.gameObject;
             }
 
-            GameObject rightGai = right as GameObject;
+            GameObject rightGameObject = right as GameObject;
             Component rightComponent = right as Component;
-            if (rightGai == null && rightComponent != null)
+            if (rightGameObject == null && rightComponent != null)
             {
-                rightGai = rightComponent.gameObject;
+                rightGameObject = rightComponent.gameObject;
             }
 
-            return leftGai != null && rightGai != null && leftGai == rightGai;
+            return leftGameObject != null && rightGameObject != null && leftGameObject == rightGameObject;
         }
 
         /// <summary>
@@ -1693,22 +1692,22 @@ namespace FanTotemOfImmortality
             }
 
             // Ask each component for the game-native IsInLocalPlayersInventory predicate.
-            MonoBehaviour[] toggles = marker.GetComponentsInChildren<MonoBehaviour>(true);
-            for (int i = 0; i < toggles.Length; i++)
+            MonoBehaviour[] behaviours = marker.GetComponentsInChildren<MonoBehaviour>(true);
+            for (int i = 0; i < behaviours.Length; i++)
             {
-                MonoBehaviour toggle = toggles[i];
-                if (toggle == null)
+                MonoBehaviour behaviour = behaviours[i];
+                if (behaviour == null)
                 {
                     continue;
                 }
                 try
                 {
-                    MethodInfo predicate = FindMethod(toggle.GetType(), "IsInLocalPlayersInventory", Type.EmptyTypes);
+                    MethodInfo predicate = FindMethod(behaviour.GetType(), "IsInLocalPlayersInventory", Type.EmptyTypes);
                     if (predicate == null || predicate.ReturnType != typeof(bool))
                     {
                         continue;
                     }
-                    object value = predicate.Invoke(toggle, null);
+                    object value = predicate.Invoke(behaviour, null);
                     if (value is bool && (bool)value)
                     {
                         Log.LogInfo("Game-native IsInLocalPlayersInventory check matched the totem.");
@@ -1717,7 +1716,7 @@ namespace FanTotemOfImmortality
                 }
                 catch (Exception ex)
                 {
-                    Log.LogDebug("Native inventory predicate was unavailable on " + toggle.GetType().Name + ": " + ex.Message);
+                    Log.LogDebug("Native inventory predicate was unavailable on " + behaviour.GetType().Name + ": " + ex.Message);
                 }
             }
             return false;
@@ -2020,17 +2019,17 @@ namespace FanTotemOfImmortality
             }
             SetMember(healthObject, "invincibleTimer", 5f);
 
-            object photon = GetMember(healthObject, "photonView");
-            if (photon == null)
+            object photonView = GetMember(healthObject, "photonView");
+            if (photonView == null)
             {
                 Component component = healthObject as Component;
-                photon = component == null ? null : GetComponentByName(component.gameObject, "Photon.Pun.PhotonView");
+                photonView = component == null ? null : GetComponentByName(component.gameObject, "Photon.Pun.PhotonView");
             }
-            if (photon != null)
+            if (photonView != null)
             {
                 try
                 {
-                    MethodInfo[] methods = photon.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    MethodInfo[] methods = photonView.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     foreach (MethodInfo method in methods)
                     {
                         if (method.Name != "RPC")
@@ -2042,7 +2041,7 @@ namespace FanTotemOfImmortality
                             parameters[1].ParameterType.IsEnum && parameters[2].ParameterType == typeof(object[]))
                         {
                             object target = Enum.ToObject(parameters[1].ParameterType, 0);
-                            method.Invoke(photon, new object[] { "UpdateHealthRPC", target, new object[] { health, maxHealth, true, false } });
+                            method.Invoke(photonView, new object[] { "UpdateHealthRPC", target, new object[] { health, maxHealth, true, false } });
                             break;
                         }
                     }
@@ -3094,8 +3093,7 @@ namespace FanTotemOfImmortality
                     return;
                 }
 
-                Type puns = __instance.GetType();
-                MethodInfo spawnMethod = FindSpawnShopItemMethod(puns);
+                MethodInfo spawnMethod = FindSpawnShopItemMethod(__instance.GetType());
                 if (spawnMethod == null)
                 {
                     Log.LogWarning("PunManager.SpawnShopItem was not found; guaranteed shop insertion is unavailable.");
@@ -3236,8 +3234,8 @@ namespace FanTotemOfImmortality
         /// </summary>
         private static bool IsShopAuthority()
         {
-            Type semi = FindGameType("SemiFunc");
-            MethodInfo authority = semi == null ? null : semi.GetMethod("IsMasterClientOrSingleplayer", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            Type semiFunc = FindGameType("SemiFunc");
+            MethodInfo authority = semiFunc == null ? null : semiFunc.GetMethod("IsMasterClientOrSingleplayer", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
             if (authority != null)
             {
                 object result = authority.Invoke(null, null);
@@ -3246,13 +3244,13 @@ namespace FanTotemOfImmortality
                     return (bool)result;
                 }
             }
-            Type photon = FindGameType("Photon.Pun.PhotonNetwork");
-            bool inRoom = ToBool(GetStaticMember(photon, "InRoom"), false);
+            Type photonNetwork = FindGameType("Photon.Pun.PhotonNetwork");
+            bool inRoom = ToBool(GetStaticMember(photonNetwork, "InRoom"), false);
             if (!inRoom)
             {
                 return true;
             }
-            return ToBool(GetStaticMember(photon, "IsMasterClient"), false);
+            return ToBool(GetStaticMember(photonNetwork, "IsMasterClient"), false);
         }
 
         /// <summary>
