@@ -2115,10 +2115,9 @@ namespace FanTotemOfImmortality
                 }
 
                 GameObject effectRoot = new GameObject("Totem_Immortality_Activation_FX");
-                Transform referenceTransform = player;
                 Vector3 effectOffset = Vector3.up * EffectPlaneOffsetUp;
-                Quaternion rootRotation = Quaternion.Euler(0f, referenceTransform.eulerAngles.y, 0f);
-                Vector3 rootPosition = referenceTransform.position + (rootRotation * effectOffset);
+                Quaternion rootRotation = Quaternion.Euler(0f, player.eulerAngles.y, 0f);
+                Vector3 rootPosition = player.position + (rootRotation * effectOffset);
                 effectRoot.transform.rotation = rootRotation;
                 // Unity scales a MeshRenderer around its localPosition pivot. Keep the
                 // multi-frame effect's spatial start payload centered where CSV/video order
@@ -2133,7 +2132,7 @@ namespace FanTotemOfImmortality
                     return;
                 }
 
-                Log.LogInfo("Activation FX created at the local player body in world space. Avatar='" + player.name + "'; anchor='" + referenceTransform.name + "'; plane-only display multiplier=" + EffectPlaneDisplayMultiplier.ToString("F1", CultureInfo.InvariantCulture) + "x; full MP4 frame preserved (no UV crop).");
+                Log.LogInfo("Activation FX created at the local player body in world space. Avatar='" + player.name + "'; anchor='" + player.name + "'; plane-only display multiplier=" + EffectPlaneDisplayMultiplier.ToString("F1", CultureInfo.InvariantCulture) + "x; full MP4 frame preserved (no UV crop).");
             }
             catch (Exception ex)
             {
