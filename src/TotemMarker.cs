@@ -410,8 +410,9 @@ namespace FanTotemOfImmortality
                 transform.localPosition = Vector3.Lerp(pa.Position, pb.Position, t);
                 transform.localRotation = Quaternion.Slerp(pa.Rotation, pb.Rotation, t);
                 Vector3 scale = Vector3.Lerp(pa.Scale, pb.Scale, t);
-                // The interpolated x and z scale are multiplied by 6, and y is used unchanged.
-                transform.localScale = new Vector3(scale.x * 6f, scale.y, scale.z * 6f);
+                // The interpolated x and z scale are multiplied by the plugin's plane display
+                // multiplier, and y is used unchanged.
+                transform.localScale = new Vector3(scale.x * TotemOfImmortalityPlugin.EffectPlaneDisplayMultiplier, scale.y, scale.z * TotemOfImmortalityPlugin.EffectPlaneDisplayMultiplier);
             }
         }
     }

@@ -57,8 +57,7 @@ namespace FanTotemOfImmortality
         private const int ShopPrice = 10000;
         /// <summary>
         /// Added to Time.unscaledTime at activation and passed as the effect duration.
-        /// SetHealthAndSync separately writes a literal 5 into the game's own invincibleTimer, so
-        /// changing this constant alone leaves that timer at 5.
+        /// SetHealthAndSync also writes it into the game's own invincibleTimer.
         /// </summary>
         private const float InvulnerabilitySeconds = 5f;
         /// <summary>
@@ -856,7 +855,7 @@ namespace FanTotemOfImmortality
                 itemCloneObject.name = ItemAssetName;
 
                 // Configure through reflection to work across REPOLib/game API updates.
-                SetMember(item, "itemName", "Totem of Immortality");
+                SetMember(item, "itemName", DisplayName);
                 SetMember(item, "itemNameLocalized", null);
                 SetMember(item, "description", "A single-use totem that saves you from lethal damage and grants 5 seconds of invulnerability.");
                 SetMember(item, "disabled", false);
@@ -906,8 +905,8 @@ namespace FanTotemOfImmortality
                 // The prefab's ItemAttributes must point at the cloned Item, since REPOLib
                 // receives the ItemAttributes rather than the Item itself.
                 SetMember(itemAttributes, "item", item);
-                SetMember(itemAttributes, "itemName", "Totem of Immortality");
-                SetMember(itemAttributes, "promptName", "Totem of Immortality");
+                SetMember(itemAttributes, "itemName", DisplayName);
+                SetMember(itemAttributes, "promptName", DisplayName);
                 SetMember(itemAttributes, "itemAssetName", ItemAssetName);
                 if (TotemIcon != null)
                 {
@@ -2017,7 +2016,7 @@ namespace FanTotemOfImmortality
             {
                 return false;
             }
-            SetMember(healthObject, "invincibleTimer", 5f);
+            SetMember(healthObject, "invincibleTimer", InvulnerabilitySeconds);
 
             object photonView = GetMember(healthObject, "photonView");
             if (photonView == null)
@@ -2547,7 +2546,7 @@ namespace FanTotemOfImmortality
             {
                 string unityName = unityObject.name;
                 if (string.Equals(unityName, ItemAssetName, StringComparison.OrdinalIgnoreCase) ||
-                    unityName.IndexOf("Totem of Immortality", StringComparison.OrdinalIgnoreCase) >= 0)
+                    unityName.IndexOf(DisplayName, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
@@ -2559,7 +2558,7 @@ namespace FanTotemOfImmortality
                 if (!string.IsNullOrEmpty(itemText) &&
                     (string.Equals(itemText, DisplayName, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(itemText, ItemAssetName, StringComparison.OrdinalIgnoreCase) ||
-                     itemText.IndexOf("Totem of Immortality", StringComparison.OrdinalIgnoreCase) >= 0))
+                     itemText.IndexOf(DisplayName, StringComparison.OrdinalIgnoreCase) >= 0))
                 {
                     return true;
                 }
@@ -2606,7 +2605,7 @@ namespace FanTotemOfImmortality
 
             UnityEngine.Object unityValue = valueInstance as UnityEngine.Object;
             if (unityValue != null &&
-                (unityValue.name.IndexOf("Totem of Immortality", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                (unityValue.name.IndexOf(DisplayName, StringComparison.OrdinalIgnoreCase) >= 0 ||
                  unityValue.name.IndexOf("FixedPriceValue", StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 return true;
