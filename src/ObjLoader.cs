@@ -6,16 +6,11 @@
  * sits at Y zero. Corners without UVs get a planar projection. File normals are kept only if every
  * corner had one; otherwise Unity recalculates them.
  */
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using UnityEngine;
-using UnityEngine.Video;
 
 namespace FanTotemOfImmortality
 {
