@@ -16,14 +16,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -38,23 +34,15 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public sealed class PluginInfo
     {
-        internal PluginInfo(BepInPlugin metadata, string location)
+        internal PluginInfo(string location)
         {
-            Metadata = metadata;
             Location = location;
         }
-
-        public BepInPlugin Metadata { get; }
 
         /// <summary>
         /// The path of the plug-in's DLL.
@@ -67,7 +55,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo(metadata, GetType().Assembly.Location);
+            Info = new PluginInfo(GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
         }
 
@@ -98,11 +86,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data)
         {
             Write("Info", data);
-        }
-
-        public void LogMessage(object data)
-        {
-            Write("Message", data);
         }
 
         public void LogWarning(object data)

@@ -116,7 +116,6 @@ public class PhysGrabObjectCollider : MonoBehaviour
 
 public class ItemRubberDuck : MonoBehaviour
 {
-    public float quackCooldown = 1f;
 }
 
 /// <summary>

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Unity engine's physics, light and audio components, which only hold their
- * values here, and AudioClip, which keeps its samples. There is no sound device: Play marks a
- * source as playing. Written for this project's plug-in; it is not Unity's code.
+ * values here, and AudioClip, which keeps its samples. There is no sound device: Play does
+ * nothing. Written for this project's plug-in; it is not Unity's code.
  */
 using System;
 
@@ -70,12 +70,9 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public AudioClip clip { get; set; }
-        public bool isPlaying { get; private set; }
 
         public void Play()
         {
-            isPlaying = clip != null;
         }
-
     }
 }

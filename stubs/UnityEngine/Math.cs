@@ -119,11 +119,6 @@ namespace UnityEngine
             return Axis(0f, 1f, 0f, yDegrees) * Axis(1f, 0f, 0f, xDegrees) * Axis(0f, 0f, 1f, zDegrees);
         }
 
-        public static Quaternion Euler(Vector3 degrees)
-        {
-            return Euler(degrees.x, degrees.y, degrees.z);
-        }
-
         public static Quaternion Inverse(Quaternion q)
         {
             float lengthSquared = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
